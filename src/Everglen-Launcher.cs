@@ -12,8 +12,10 @@ using System.Threading;
 using System.Windows.Forms;
 
 internal static class Program {
-  const string UpdateUrl = "https://downloads.example/telecharger/launcher-update.json";
-  const string DefaultZipUrl = "https://downloads.example/telecharger/Everglen-Launcher.zip";
+  // Dossier de téléchargement : EVERGLEN_DOWNLOADS s'il est défini
+  static readonly string Downloads = Environment.GetEnvironmentVariable("EVERGLEN_DOWNLOADS") ?? "https://downloads.example/telecharger/";
+  static readonly string UpdateUrl = Downloads + "launcher-update.json";
+  static readonly string DefaultZipUrl = Downloads + "Everglen-Launcher.zip";
   const int Port = 8787;
   const string AppName = "Everglen";
 
@@ -265,7 +267,7 @@ internal static class Program {
         string z = m.Groups[1].Value.Trim();
         if (z.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) ||
             z.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase)) return z;
-        return "https://downloads.example/telecharger/" + z.TrimStart('/');
+        return Downloads + z.TrimStart('/');
       }
     } catch {}
     return DefaultZipUrl;
