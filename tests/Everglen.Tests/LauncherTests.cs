@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
@@ -21,8 +20,9 @@ public sealed class Launch : IDisposable {
   Process serve, mono;
 
   public Launch(string version = "1.0.0") {
-    foreach (string f in Directory.GetFiles(Path.Combine(Repo, "stubs", "launcher"), "*", SearchOption.AllDirectories)) {
-      string to = Path.Combine(Dist, Path.GetRelativePath(Path.Combine(Repo, "stubs", "launcher"), f));
+    string stub = Path.Combine(Repo, "stubs", "launcher");
+    foreach (string f in Directory.GetFiles(stub, "*", SearchOption.AllDirectories)) {
+      string to = Path.Combine(Dist, Path.GetRelativePath(stub, f));
       Directory.CreateDirectory(Path.GetDirectoryName(to));
       File.Copy(f, to);
     }
@@ -64,7 +64,9 @@ public sealed class Launch : IDisposable {
     Assert.False(mono.HasExited, "Everglen.exe s'est arrêté sans montrer l'erreur");
     mono.Kill(true);
     mono.WaitForExit();
-    return Log.Substring(Log.IndexOf(" ERR ", StringComparison.Ordinal));
+    string log = Log;
+    Assert.Contains(" ERR ", log);
+    return log.Substring(log.IndexOf(" ERR ", StringComparison.Ordinal));
   }
 
   public static string Page() {
