@@ -108,14 +108,14 @@ internal static class Program {
     }
   }
 
-  // Lit stdout/stderr du processus serveur.
+  // Lit stdout/stderr du processus serveur : thread de premier plan, le processus reste tant que le serveur tourne.
   static void DrainToFile(StreamReader reader, string path) {
-    System.Threading.ThreadPool.QueueUserWorkItem(delegate {
+    new Thread(delegate() {
       try {
         string s = reader.ReadToEnd();
         if (!string.IsNullOrEmpty(s)) File.AppendAllText(path, s, Encoding.UTF8);
       } catch {}
-    });
+    }).Start();
   }
 
   // ---- Splash dans l'id\u00e9e : octogone dor\u00e9 + emblème + \u00e9tat en italique ----
@@ -382,7 +382,7 @@ internal sealed class SplashForm : Form {
     try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
     try {
       using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("crest.png")) {
-        if (s != null) crest = Image.FromStream(s);
+        if (s != null) using (var img = Image.FromStream(s)) crest = new Bitmap(img);
       }
     } catch { crest = null; }
     timer = new System.Windows.Forms.Timer { Interval = 30 };

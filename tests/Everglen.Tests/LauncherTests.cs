@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -16,7 +17,10 @@ public sealed class Launch : IDisposable {
   public string Install => Path.Combine(Data, "Everglen", "Launcher");
   public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
   string LogFile => Path.Combine(Data, "Everglen", "launcher.log");
-  public string Opened => File.ReadAllText(Path.Combine(Data, "Google", "Chrome", "Application", "opened.log"));
+  public string Opened => File.ReadAllText(OpenedLog);
+  string OpenedLog => Path.Combine(Data, "Google", "Chrome", "Application", "opened.log");
+  int Opens => File.Exists(OpenedLog) ? File.ReadAllLines(OpenedLog).Length : 0;
+  readonly List<Process> runs = new List<Process>();
   Process serve, mono;
 
   public Launch(string version = "1.0.0") {
@@ -47,13 +51,24 @@ public sealed class Launch : IDisposable {
     psi.Environment["XDG_DATA_HOME"] = Data;
     psi.Environment["EVERGLEN_DOWNLOADS"] = "http://127.0.0.1:8780/";
     psi.Environment["PATH"] = Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
-    mono = Process.Start(psi);
+    runs.Add(mono = Process.Start(psi));
   }
-  // Lance et attend la fin ; rend le code de sortie.
-  public int Run() {
+  // Lance et attend l'ouverture du navigateur ; Everglen.exe reste tant que le serveur qu'il a lancé tourne.
+  public void Run() {
+    int opens = Opens;
     Start();
-    Assert.True(mono.WaitForExit(120000), "Everglen.exe ne s'est pas arrêté :\n" + Log);
-    return mono.ExitCode;
+    var end = DateTime.Now.AddSeconds(120);
+    while (Opens == opens && !mono.HasExited && DateTime.Now < end) Thread.Sleep(250);
+    Assert.True(Opens > opens, "Everglen.exe n'a pas ouvert le launcher :\n" + Log);
+  }
+  // Arrête le serveur, attend la fin de chaque Everglen.exe lancé ; rend le premier code de sortie non nul.
+  public int Stop() {
+    Shutdown();
+    foreach (Process p in runs) {
+      Assert.True(p.WaitForExit(10000), "Everglen.exe ne s'est pas arrêté :\n" + Log);
+      if (p.ExitCode != 0) return p.ExitCode;
+    }
+    return 0;
   }
   // Lance et attend la ligne ERR ; vérifie que le processus montre encore sa boîte de message.
   public string RunToError() {
@@ -82,7 +97,7 @@ public sealed class Launch : IDisposable {
   }
 
   public void Dispose() {
-    try { if (mono != null && !mono.HasExited) mono.Kill(true); } catch {}
+    foreach (Process p in runs) try { if (!p.HasExited) p.Kill(true); } catch {}
     StopServe();
     Shutdown();
     try { Directory.Delete(Data, true); } catch {}
@@ -93,14 +108,17 @@ public class LauncherTests {
   [Fact]
   public void FirstStartInstallsStartsNodeAndOpensTheAppWindow() {
     using (var l = new Launch()) {
+      File.AppendAllText(Path.Combine(l.Dist, "server.js"), "\nserver.on('request', req => console.log(req.method + ' ' + req.url));\n");
       l.Serve();
-      Assert.Equal(0, l.Run());
+      l.Run();
       Assert.DoesNotContain(" ERR ", l.Log);
       Assert.True(File.Exists(Path.Combine(l.Install, "server.js")));
       Assert.False(File.Exists(Path.Combine(l.Install, "data", "settings.json")));
       Assert.True(File.Exists(Path.Combine(l.Install, "_runtime", "node.exe")));
       Assert.Contains("Everglen 1.0.0", Launch.Page());
       Assert.Contains("--app=http://127.0.0.1:8787/ --user-data-dir=" + Path.Combine(l.Data, "Everglen", "AppProfile"), l.Opened);
+      Assert.Equal(0, l.Stop());
+      Assert.Contains("GET /\nGET /\nPOST /api/shutdown", File.ReadAllText(Path.Combine(l.Install, "node-stdout.log")));
     }
   }
 
@@ -108,22 +126,23 @@ public class LauncherTests {
   public void NewerVersionStopsTheServerAndUpdatesKeepingSettings() {
     using (var l = new Launch("1.9.0")) {
       l.Serve();
-      Assert.Equal(0, l.Run());
+      l.Run();
       string settings = Path.Combine(l.Install, "data", "settings.json");
       File.WriteAllText(settings, "{\"langue\": \"de\"}");
       l.SetVersion("1.10.0");
       l.Serve();
-      Assert.Equal(0, l.Run());
+      l.Run();
       Assert.Contains("Everglen 1.10.0", Launch.Page());
       Assert.Equal("{\"langue\": \"de\"}", File.ReadAllText(settings));
       Assert.Single(l.Log.Split('\n'), s => s.Contains("EnsureNode"));
       int before = l.Log.Length;
-      Assert.Equal(0, l.Run());
+      l.Run();
       string third = l.Log.Substring(before);
       Assert.Contains("local=1.10.0 remote=1.10.0 need=False", third);
       Assert.DoesNotContain("download", third);
       Assert.Equal(3, l.Opened.Trim().Split('\n').Length);
       Assert.Contains("Everglen 1.10.0", Launch.Page());
+      Assert.Equal(0, l.Stop());
     }
   }
 
@@ -131,13 +150,14 @@ public class LauncherTests {
   public void InstalledLauncherStartsWhenTheDownloadServerIsDown() {
     using (var l = new Launch()) {
       l.Serve();
-      Assert.Equal(0, l.Run());
+      l.Run();
       Launch.Shutdown();
       l.StopServe();
-      Assert.Equal(0, l.Run());
+      l.Run();
       Assert.Contains("local=1.0.0 remote=0.0.0 need=False", l.Log);
       Assert.Contains("Everglen 1.0.0", Launch.Page());
       Assert.Equal(2, l.Opened.Trim().Split('\n').Length);
+      Assert.Equal(0, l.Stop());
     }
   }
 
