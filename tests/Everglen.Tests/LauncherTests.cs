@@ -19,7 +19,7 @@ public sealed class Launch : IDisposable {
   string LogFile => Path.Combine(Data, "Everglen", "launcher.log");
   public string Opened => File.ReadAllText(OpenedLog);
   string OpenedLog => Path.Combine(Data, "Google", "Chrome", "Application", "opened.log");
-  int Opens => File.Exists(OpenedLog) ? File.ReadAllLines(OpenedLog).Length : 0;
+  public int Opens => File.Exists(OpenedLog) ? File.ReadAllLines(OpenedLog).Length : 0;
   readonly List<Process> runs = new List<Process>();
   Process serve, mono;
 
@@ -140,7 +140,7 @@ public class LauncherTests {
       string third = l.Log.Substring(before);
       Assert.Contains("local=1.10.0 remote=1.10.0 need=False", third);
       Assert.DoesNotContain("download", third);
-      Assert.Equal(3, l.Opened.Trim().Split('\n').Length);
+      Assert.Equal(3, l.Opens);
       Assert.Contains("Everglen 1.10.0", Launch.Page());
       Assert.Equal(0, l.Stop());
     }
@@ -156,7 +156,7 @@ public class LauncherTests {
       l.Run();
       Assert.Contains("local=1.0.0 remote=0.0.0 need=False", l.Log);
       Assert.Contains("Everglen 1.0.0", Launch.Page());
-      Assert.Equal(2, l.Opened.Trim().Split('\n').Length);
+      Assert.Equal(2, l.Opens);
       Assert.Equal(0, l.Stop());
     }
   }
