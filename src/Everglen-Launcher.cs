@@ -70,11 +70,11 @@ internal static class Program {
             string errText = "";
             try { if (File.Exists(errLog)) errText = File.ReadAllText(errLog, Encoding.UTF8); } catch {}
             if (errText.Length > 400) errText = errText.Substring(0, 400);
-            throw new Exception("Le launcher n'a pas démarré (port 8787)." + (string.IsNullOrWhiteSpace(errText) ? "" : "\n\n" + errText.Trim()));
+            throw new Exception("Le launcher n'a pas démarré (port " + Port + ")." + (string.IsNullOrWhiteSpace(errText) ? "" : "\n\n" + errText.Trim()));
           }
         } else {
           if (!WaitHttp(Port, 8000))
-            throw new Exception("Le port 8787 est occupé mais Everglen ne répond pas.\n" +
+            throw new Exception("Le port " + Port + " est occupé mais Everglen ne répond pas.\n" +
               "Ferme les anciennes fenêtres Everglen / Node puis réessaie.");
         }
       }
