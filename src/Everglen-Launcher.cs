@@ -265,8 +265,8 @@ internal static class Program {
       var m = Regex.Match(j, "\"zip\"\\s*:\\s*\"([^\"]+)\"");
       if (m.Success) {
         string z = m.Groups[1].Value.Trim();
-        if (z.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) ||
-            z.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase)) return z;
+        if (z.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
+            z.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return z;
         return Downloads + z.TrimStart('/');
       }
     } catch {}
