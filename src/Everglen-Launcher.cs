@@ -85,16 +85,14 @@ internal static class Program {
         string prof = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName, "AppProfile");
         Directory.CreateDirectory(prof);
         Log(logFile, "open " + url + " via " + exe);
-        var b = new ProcessStartInfo {
+        Process.Start(new ProcessStartInfo {
           FileName = exe,
           Arguments = string.Format("--app={0} --user-data-dir=\"{1}\" --window-size=1180,780 --disable-extensions --no-first-run", url, prof),
           UseShellExecute = false
-        };
-        Process.Start(b);
+        });
       } else {
         Log(logFile, "open " + url + " via navigateur par défaut");
-        var psi = new ProcessStartInfo { FileName = url, UseShellExecute = true };
-        Process.Start(psi);
+        Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
       }
 
       if (splash != null) { splash.Close(); splash.Dispose(); splash = null; }
@@ -218,8 +216,7 @@ internal static class Program {
     try {
       using (var c = new TcpClient()) {
         IAsyncResult r = c.BeginConnect("127.0.0.1", port, null, null);
-        bool ok = r.AsyncWaitHandle.WaitOne(400);
-        if (!ok) return false;
+        if (!r.AsyncWaitHandle.WaitOne(400)) return false;
         c.EndConnect(r);
         return true;
       }
