@@ -202,9 +202,9 @@ internal static class Program {
       new[] { "Vivaldi", "Application", "vivaldi.exe" }
     };
     foreach (var t in tries) {
-      foreach (string bases in new[] { pf86, pf, lad }) {
-        if (string.IsNullOrEmpty(bases)) continue;
-        string candidate = Path.Combine(bases, Path.Combine(t));
+      foreach (string baseDir in new[] { pf86, pf, lad }) {
+        if (string.IsNullOrEmpty(baseDir)) continue;
+        string candidate = Path.Combine(baseDir, Path.Combine(t));
         if (File.Exists(candidate)) return candidate;
       }
     }
